@@ -324,7 +324,7 @@ namespace Microsoft.SharePoint
         // A document item names its file
         public SPFile File => element.Attribute("FileLeafRef") == null ? null : new SPFile();
 
-        public string Url => list.Url + "/" + (File != null ? (string)element.Attribute("FileLeafRef") : ID + "_.000");
+        public string Url => list.Url + "/" + (string)element.Attribute("FileLeafRef");
 
         // A new item gets the next ID of its list
         public void Update()
