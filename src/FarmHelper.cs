@@ -28,18 +28,7 @@ namespace Belralia.UrlShortener
                 String listDescripton = SPUtility.GetLocalizedString("$Resources:belraliaurlshortener,StorageDescription", "belraliaurlshortener", web.Language);
 
                 Trace.WriteLine("Checking if list exists.");
-                // An existing list is deleted before a new one is made, so every activation
-                // discards all stored short entries.
-                if (web.ListExists(listName))
-                {
-                    Trace.WriteLine("Deleting List");
-                    SPList list = web.Lists[listName];
-                    list.Delete();
-                    web.Update();
-                }
-
-                // After the delete this is normally true; it only skips creation if the list
-                // survived deletion.
+                // An existing list is kept, so activating again keeps all stored short entries.
                 if (!web.ListExists(listName))
                 {
                     Trace.WriteLine("Creating List");

@@ -57,7 +57,7 @@ namespace Belralia.UrlShortener.Tests
         }
 
         [Fact]
-        public void FarmFeatureCreatesTheStorageListAndActivatingAgainDiscardsEntries()
+        public void FarmFeatureCreatesTheStorageListAndActivatingAgainKeepsEntries()
         {
             ActivateFarmFeature();
             XElement field = XElement.Load(Path.Combine(farm, "farm.xml")).XPathSelectElement("WebApplication[@Admin='true']/Web/List[@Title='UrlShortener']/Field[@Name='RedirectTo']");
@@ -66,7 +66,7 @@ namespace Belralia.UrlShortener.Tests
             ChoosePortal();
             URLShortener.GenerateShortUrl(Portal + "/a.aspx", "kept");
             ActivateFarmFeature();
-            Assert.False(URLShortener.DoesCustomNameExist("kept"));
+            Assert.True(URLShortener.DoesCustomNameExist("kept"));
         }
 
         [Fact]

@@ -109,8 +109,6 @@ namespace Microsoft.SharePoint
 
         public SPPropertyBag Properties => new SPPropertyBag(element);
 
-        public void Update() => FarmFile.Save(element);
-
         public void Dispose() { }
     }
 
@@ -202,13 +200,6 @@ namespace Microsoft.SharePoint
             XElement eq = XElement.Parse(query.Query).Descendants("Eq").Single();
             string field = (string)eq.Element("FieldRef").Attribute("Name");
             return new SPListItemCollection(this, Element.Elements("Item").Where(i => (string)i.Attribute(field) == eq.Element("Value").Value));
-        }
-
-        public void Delete()
-        {
-            XElement web = Element.Parent;
-            Element.Remove();
-            FarmFile.Save(web);
         }
 
         public void Update() => FarmFile.Save(Element);
