@@ -103,15 +103,12 @@ namespace Belralia.UrlShortener
 
         protected SPWebConfigModification CreateModification(string name, string path, string value)
         {
-            SPWebConfigModification modification =
-                new SPWebConfigModification(name, path)
+            return new SPWebConfigModification(name, path)
 	            {
 		            Owner = "Belralia",
 		            Value = value,
 		            Type = SPWebConfigModification.SPWebConfigModificationType.EnsureChildNode
 	            };
-
-            return modification;
         }
     }
 }
