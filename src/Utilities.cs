@@ -16,8 +16,7 @@ namespace Belralia.UrlShortener
         /// <returns>Hash string</returns>
         public static string GenerateHash(string url)
         {
-            int i = url.ToLower().GetHashCode();
-            return String.Format("{0:X}", i).ToLower();
+            return String.Format("{0:X}", url.ToLower().GetHashCode()).ToLower();
         }
 
         /// <summary>
